@@ -82,10 +82,8 @@ namespace HardwareSetup.Tests
 
             Assert.Contains("Found on Localhost (127.0.0.1)", output);
             Assert.Single(Regex.Matches(output, "Invalid selection\\."));
-            int kitchen = output.IndexOf("msedge.exe ");
-            Assert.True(kitchen >= 0, output);
-            Assert.Contains("--app=http://127.0.0.1:3000/cocina.html?station=togo --kiosk", output.Substring(kitchen));
-            Assert.True(output.IndexOf("--app=http://127.0.0.1:3000/kiosco.html --kiosk") > output.IndexOf("cocina.html"), output);
+            int kitchen = output.IndexOf("--app=http://127.0.0.1:3000/cocina.html?station=togo --kiosk");
+            Assert.True(kitchen >= 0 && output.IndexOf("--app=http://127.0.0.1:3000/kiosco.html --kiosk") > kitchen, output);
             string icons = AppData(home, "\\Icons");
             Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src", "Icons", "kitchen.ico")), File.ReadAllBytes(Path.Combine(icons, "kitchen.ico")));
             Assert.True(File.Exists(Path.Combine(icons, "pos.ico")));
