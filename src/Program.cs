@@ -68,7 +68,9 @@ namespace ImpossiblePOS.HardwareSetup
                     {
                         string trimmed = input.Trim();
                         // Any host form that Uri recognizes is accepted. Unrecognized input leaves
-                        // the previous serverIp in place without a message.
+                        // the previous serverIp in place without a message. A bare IPv6 address is
+                        // bracketed so it can stand as the host in the station URLs.
+                        if (Uri.CheckHostName(trimmed) == UriHostNameType.IPv6 && !trimmed.StartsWith("[")) trimmed = "[" + trimmed + "]";
                         if (Uri.CheckHostName(trimmed) != UriHostNameType.Unknown) serverIp = trimmed;
                     }
                     continue;
